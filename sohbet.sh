@@ -6,8 +6,8 @@ set -e
 root=$(cd "$(dirname "$0")" && pwd)
 exe=$root/src/bin/Debug/net48/Sohbet.exe
 [ -e "$exe" ] || dotnet build "$root/src" -v q
-browser=~/.local/share/Google/Chrome/Application
-[ -e $browser/chrome.exe ] || { mkdir -p $browser; cp "$root/stubs/chrome.exe" $browser/; }
-config=~/.local/share/Sohbet/ayarlar.txt
-[ -e $config ] || { mkdir -p ~/.local/share/Sohbet; echo yerel_ip=127.0.0.1 > $config; }
+browser=$HOME/.local/share/Google/Chrome/Application
+[ -e "$browser/chrome.exe" ] || { mkdir -p "$browser"; cp "$root/stubs/chrome.exe" "$browser/"; }
+config=$HOME/.local/share/Sohbet/ayarlar.txt
+[ -e "$config" ] || { mkdir -p "$(dirname "$config")"; echo yerel_ip=127.0.0.1 > "$config"; }
 MONO_IOMAP=all PATH="$root/stubs:$PATH" exec mono "$exe" "$@"

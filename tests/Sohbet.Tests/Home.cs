@@ -7,6 +7,9 @@ using System.Xml.Linq;
 sealed class Home : IDisposable
 {
     public static readonly string Root = FindRoot();
+    /* Built beside this test assembly's configuration (bin/<configuration>/net10.0). */
+    static readonly string Exe = Path.Combine(Root, "src", "bin",
+        Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')))!, "net48", "Sohbet.exe");
     public readonly string Dir = Directory.CreateTempSubdirectory("sohbet-").FullName;
     public string Install => Path.Combine(Dir, ".local", "share", "Sohbet");
     string BrowserFile => Path.Combine(Dir, "tarayici.txt");
@@ -46,9 +49,7 @@ sealed class Home : IDisposable
 
     public int Run(params string[] args)
     {
-        string configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')))!;
-        string exe = Path.Combine(Root, "src", "bin", configuration, "net48", "Sohbet.exe");
-        using Process sohbet = Process.Start(Start("mono", new[] { exe }.Concat(args).ToArray()))!;
+        using Process sohbet = Process.Start(Start("mono", new[] { Exe }.Concat(args).ToArray()))!;
         Assert.True(sohbet.WaitForExit(60000), "Sohbet did not end");
         return sohbet.ExitCode;
     }
@@ -60,8 +61,6 @@ sealed class Home : IDisposable
         Thread.Sleep(100);
         return File.ReadAllLines(BrowserFile);
     }
-
-    public bool BrowserStarted => File.Exists(BrowserFile);
 
     public Dictionary<string, string>? Registry() => !File.Exists(RegistryFile) ? null :
         XDocument.Load(RegistryFile).Root!.Elements("value")
