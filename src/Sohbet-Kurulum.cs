@@ -24,8 +24,6 @@ internal static class Sohbet
     const string DefaultLive = "chat-server-live.example";
     const string DefaultLanIp = "192.168.1.11";
     const int LanTimeoutMs = 900;
-    const int Tls12 = 3072;
-    const int Tls13 = 12288;
 
     static string server = DefaultServer;
     static string live = DefaultLive;
@@ -407,7 +405,7 @@ internal static class Sohbet
     static bool IsOurServerOnLan()
     {
         SslProtocols[] attempts = new SslProtocols[] {
-            (SslProtocols)(Tls12 | Tls13),
+            SslProtocols.Tls12 | SslProtocols.Tls13,
             SslProtocols.Tls12
         };
         for (int i = 0; i < attempts.Length; i++)
